@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.Diagnostics;
+using Bralavia.Architecture.DataAccess.WGDB;
+
+namespace Bralavia.Core.DataAccess.WGDB
+{
+    public class WGDBModuleContext
+        :
+        WGDBContext
+    {
+        private static string dbBUserName;
+
+        public static string WGDBUserName
+        {
+            get 
+            {
+                if (String.IsNullOrEmpty(dbBUserName))
+                {
+                    dbBUserName = ((NameValueCollection)ConfigurationManager.GetSection("SiteConfig"))["DBUserName"];
+                }
+                
+                return dbBUserName; 
+                
+            }
+        }
+        
+        public WGDBModuleContext()
+            : base(WGDBUserName)
+        {
+            Trace.WriteLine(String.Format("Initializing WGDB context {0} ...", WGDBUserName));
+        }
+    }
+}
