@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Collections.Specialized;
 using System.Configuration;
 using System;
+using Bralavia.Core.DataAccess.WGDB;
 
 namespace Bralavia.Architecture.DataAccess.WGDB
 {

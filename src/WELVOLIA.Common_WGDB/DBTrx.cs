@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using Bralavia.Architecture.DataAccess.WGDB.Log;
+using Bralavia.Core.DataAccess.WGDB;
 
 namespace Bralavia.Architecture.DataAccess.WGDB
 {

@@ -13,6 +13,7 @@ using System.Data.Common;
 using System.Windows.Forms;
 using Bralavia.Architecture.DataAccess.WGDB.Enums;
 using Bralavia.Architecture.DataAccess.WGDB.Log;
+using Bralavia.Core.DataAccess.WGDB;
 
 namespace Bralavia.Architecture.DataAccess.WGDB
 {

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Reflection;
 using System.Threading;
 using System.Drawing.Imaging;
+using Bralavia.Core.DataAccess.WGDB;
 
 namespace Bralavia.Architecture.DataAccess.WGDB
 {

@@ -10,8 +10,9 @@ using System.IO;
 using System.Threading;
 using Log = Bralavia.Architecture.DataAccess.WGDB.Log.Log;
 using XmlSerializationHelper = Bralavia.Architecture.DataAccess.WGDB.Helpers.XmlSerializationHelper;
+using Bralavia.Architecture.DataAccess.WGDB;
 
-namespace Bralavia.Architecture.DataAccess.WGDB
+namespace Bralavia.Core.DataAccess.WGDB
 {
   public class Users
   {

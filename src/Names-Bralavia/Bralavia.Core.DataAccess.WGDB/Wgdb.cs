@@ -6,11 +6,12 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
+using Bralavia.Architecture.DataAccess.WGDB;
 using Log = Bralavia.Architecture.DataAccess.WGDB.Log.Log;
 
-namespace Bralavia.Architecture.DataAccess.WGDB
+namespace Bralavia.Core.DataAccess.WGDB
 {
-  public static class Wasdb
+  public static class Wgdb
   {
     private static int _mClientId;
     private static int _expectedDbVersion = 100;
@@ -31,10 +32,28 @@ namespace Bralavia.Architecture.DataAccess.WGDB
     private static DataSet _ds = new DataSet();
     private static ReaderWriterLock _dbLock;
     private static ConnectionState _mConnState = ConnectionState.Connecting;
+    private const int MaxDisconnectedTicks = 60000; // 1 minute without an open connection
+    private static int _lastConnectedTick = Environment.TickCount;
 
     public delegate void StatusChangedHandler();
 
     public static event StatusChangedHandler OnStatusChanged;
+
+    public static Boolean Initialized
+    {
+      get { return _dbInitialized; }
+    }
+
+    // Server time: local time corrected by the offset seen by the connection thread
+    public static DateTime Now
+    {
+      get { return DateTime.Now.Subtract(_mTimespan); }
+    }
+
+    public static Boolean DisconnectedForLongTime()
+    {
+      return Misc.GetElapsedTicks(_lastConnectedTick) > MaxDisconnectedTicks;
+    }
 
     private static byte[] Key(int clientId)
     {
@@ -352,6 +371,8 @@ namespace Bralavia.Architecture.DataAccess.WGDB
         // Never Connecting!
         if (newState != ConnectionState.Open)
           newState = ConnectionState.Closed;
+        else
+          _lastConnectedTick = Environment.TickCount;
 
         // Event when different data source or connection state
         if (newState != _mConnState ||

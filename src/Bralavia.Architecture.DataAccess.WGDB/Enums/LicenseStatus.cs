@@ -1,0 +1,12 @@
+namespace Bralavia.Architecture.DataAccess.WGDB.Enums
+{
+  public enum LicenseStatus
+  {
+    NotChecked,
+    Invalid,
+    NotAuthorized,
+    Expired,
+    Valid,
+    ValidExpiresSoon
+  } // LicenseStatus
+}
