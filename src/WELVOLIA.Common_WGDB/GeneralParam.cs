@@ -230,6 +230,39 @@ namespace Bralavia.Architecture.DataAccess.WGDB
       return _value;
     } // GetInt64
 
+    //------------------------------------------------------------------------------
+    // PURPOSE: Reload the general params from the database and signal them available.
+    //
+    internal static void Refresh()
+    {
+      Dictionary _params;
+
+      _params = Dictionary.Create();
+
+      if (_params == null)
+      {
+        return;
+      }
+
+      try
+      {
+        MRwLock.AcquireWriterLock(-1);
+
+        MParams.Clear();
+
+        foreach (KeyValuePair<String, String> _param in _params)
+        {
+          MParams.Add(_param.Key, _param.Value);
+        }
+      }
+      finally
+      {
+        MRwLock.ReleaseWriterLock();
+      }
+
+      MEvDataAvailable.Set();
+    } // Refresh
+
     #endregion
 
     #region Classes

@@ -410,6 +410,11 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
     } // CheckLicense
 
+    public static LicenseStatus CheckLicense(LicenseParameters parameters, out DateTime licenseNotValidAfter)
+    {
+      return CheckLicense(Wgdb.Now, parameters.CheckOnlyValidDate, parameters.Features, out licenseNotValidAfter);
+    } // CheckLicense
+
     //------------------------------------------------------------------------------
     // PURPOSE: Executes a command and returns its output.
     //

@@ -201,6 +201,30 @@ namespace Bralavia.Core.DataAccess.WGDB
 
     #endregion public methods
 
+    public static void SetLastAction(Int32 userId, String action, String form)
+    {
+      lock (MActionData)
+      {
+        MActionData.MCurrentUserId = userId;
+        MActionData.MLogonComputer = Environment.MachineName;
+        MActionData.MLastAction = action;
+        MActionData.MLastActionForm = form;
+        MActionData.MLastActivity = Wgdb.Now;
+
+        if (action == "Login")
+        {
+          MActionData.MUserLogged = true;
+          MActionData.MLoggedIn = MActionData.MLastActivity;
+        }
+        else if (action == "Logout" || action == "Timeout")
+        {
+          MActionData.MUserLogged = false;
+        }
+
+        MActionData.MGenerationId++;
+      }
+    }
+
     public static void SaveUserActivity()
     {
       UserActionData uad;

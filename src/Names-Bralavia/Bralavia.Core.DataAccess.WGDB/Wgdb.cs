@@ -136,6 +136,12 @@ namespace Bralavia.Core.DataAccess.WGDB
     }
 
 
+    public static void SetApplication(String appName, String appVersion)
+    {
+      _appName = appName;
+      _appVersion = appVersion;
+    }
+
     public static void ConnectAs(String userBaseName)
     {
       if (userBaseName == "WGROOT" && !ValidateDbVersion())
@@ -372,7 +378,10 @@ namespace Bralavia.Core.DataAccess.WGDB
         if (newState != ConnectionState.Open)
           newState = ConnectionState.Closed;
         else
+        {
           _lastConnectedTick = Environment.TickCount;
+          GeneralParam.Refresh();
+        }
 
         // Event when different data source or connection state
         if (newState != _mConnState ||
