@@ -128,26 +128,18 @@ namespace WELVOLIA.Common.Tests
 
       Users.SetLastAction(1, "Login", "BralaviaGUI");
       Users.SaveUserActivity();
-      using (SqlConnection _sql_conn = Wgdb.Connection())
-      using (SqlDataReader _reader = new SqlCommand(_row, _sql_conn).ExecuteReader())
-      {
-        Assert.True(_reader.Read());
-        Assert.Equal("Login - BralaviaGUI", _reader.GetString(0));
-        Assert.Equal(Environment.MachineName.ToUpper(), _reader.GetString(1));
-        Assert.False(_reader.IsDBNull(2));
-        Assert.Contains("<IsLogged>true</IsLogged>", _reader.GetString(3));
-      }
+      Object[] _login = Site.Row(_row);
+      Assert.Equal("Login - BralaviaGUI", _login[0]);
+      Assert.Equal(Environment.MachineName.ToUpper(), _login[1]);
+      Assert.NotEqual(DBNull.Value, _login[2]);
+      Assert.Contains("<IsLogged>true</IsLogged>", (String)_login[3]);
 
       Users.SetLastAction(1, "Logout", "Accounts");
       Users.SaveUserActivity();
-      using (SqlConnection _sql_conn = Wgdb.Connection())
-      using (SqlDataReader _reader = new SqlCommand(_row, _sql_conn).ExecuteReader())
-      {
-        Assert.True(_reader.Read());
-        Assert.Equal("Logout - Accounts", _reader.GetString(0));
-        Assert.True(_reader.IsDBNull(2));
-        Assert.Contains("<IsLogged>true</IsLogged>", _reader.GetString(3));
-      }
+      Object[] _logout = Site.Row(_row);
+      Assert.Equal("Logout - Accounts", _logout[0]);
+      Assert.Equal(DBNull.Value, _logout[2]);
+      Assert.Equal(_login[3], _logout[3]);
     }
 
     [Fact]

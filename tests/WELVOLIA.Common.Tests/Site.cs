@@ -79,6 +79,20 @@ namespace WELVOLIA.Common.Tests
       }
     }
 
+    public static Object[] Row(String sql)
+    {
+      using (SqlConnection _sql_conn = Wgdb.Connection())
+      using (SqlDataReader _reader = new SqlCommand(sql, _sql_conn).ExecuteReader())
+      {
+        Object[] _values = new Object[_reader.FieldCount];
+
+        Assert.True(_reader.Read());
+        _reader.GetValues(_values);
+
+        return _values;
+      }
+    }
+
     public static int Execute(String sql)
     {
       using (SqlConnection _sql_conn = Wgdb.Connection())
