@@ -47,23 +47,23 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
     public static long GetElapsedTicks(int firstTick, int lastTick)
     {
-      long Elapsed;
+      long elapsed;
 
-      Elapsed = lastTick;
+      elapsed = lastTick;
       if (lastTick < firstTick)
       {
-        Elapsed += 0x00000000FFFFFFFF;
-        Elapsed++;
+        elapsed += 0x00000000FFFFFFFF;
+        elapsed++;
       }
-      Elapsed = Elapsed - firstTick;
+      elapsed = elapsed - firstTick;
 
-      if (Elapsed < 0)
+      if (elapsed < 0)
       {
         Log.Log.Error("*** Computed elapsed time is less than zero.");
-        Elapsed = 0;
+        elapsed = 0;
       }
 
-      return Elapsed;
+      return elapsed;
     } // GetElapsedTicks
 
     public static int GetTickCount()

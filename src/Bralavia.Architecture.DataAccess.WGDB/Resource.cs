@@ -78,10 +78,10 @@ namespace Bralavia.Architecture.DataAccess.WGDB
     {
       if (!_mFoldersCreated)
       {
-        foreach (var directoryFullPath in Directory.GetFiles(Directory.GetCurrentDirectory(), "*_WELVOLIA.Common.resources.dll"))
+        foreach (var resourceFilePath in Directory.GetFiles(Directory.GetCurrentDirectory(), "*_WELVOLIA.Common.resources.dll"))
         {
-          var directoryName = directoryFullPath.Substring(0, directoryFullPath.IndexOf("_WELVOLIA.Common.resources.dll", StringComparison.Ordinal));
-          var dlllocation = directoryName + "\\WELVOLIA.Common.resources.dll";
+          var directoryName = resourceFilePath.Substring(0, resourceFilePath.IndexOf("_WELVOLIA.Common.resources.dll", StringComparison.Ordinal));
+          var dllLocation = directoryName + "\\WELVOLIA.Common.resources.dll";
 
           Directory.CreateDirectory(directoryName);
 
@@ -96,7 +96,7 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
             try
             {
-              File.Copy(directoryFullPath, dlllocation, true);
+              File.Copy(resourceFilePath, dllLocation, true);
               copied = true;
             }
             catch
@@ -116,7 +116,7 @@ namespace Bralavia.Architecture.DataAccess.WGDB
                 // Move to avoid inplace change problems.
                 var oldName = directoryName + "\\WELVOLIA_RESOURCE_" + Path.GetRandomFileName() + ".TMP";
 
-                File.Move(dlllocation, oldName);
+                File.Move(dllLocation, oldName);
               }
               catch
               {
@@ -174,19 +174,19 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
       if (Wgdb.Initialized)
       {
-        int voucherId;
+        int voucherMode;
 
-        if (!int.TryParse(Misc.ReadGeneralParams("Cashier.Voucher", "Mode"), out voucherId))
+        if (!int.TryParse(Misc.ReadGeneralParams("Cashier.Voucher", "Mode"), out voucherMode))
         {
-          voucherId = 0;
+          voucherMode = 0;
         }
 
-        if (voucherId > 0)
+        if (voucherMode > 0)
         {
           string voucherString;
           string resourceId;
 
-          resourceId = "M" + voucherId.ToString("00") + "-" + name;
+          resourceId = "M" + voucherMode.ToString("00") + "-" + name;
 
           try
           {
@@ -226,19 +226,19 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
       try
       {
-        string voucherString = _mResourceManager.GetString(name, _mCultureInfo);
-        if (voucherString != null)
+        string resourceString = _mResourceManager.GetString(name, _mCultureInfo);
+        if (resourceString != null)
         {
           found = true;
-          return voucherString;
+          return resourceString;
         }
 
         // Not found, try in the neutral 2 chars language.
-        voucherString = _mResourceManager.GetString(name, _mShortCultureInfo);
-        if (voucherString != null)
+        resourceString = _mResourceManager.GetString(name, _mShortCultureInfo);
+        if (resourceString != null)
         {
           found = true;
-          return voucherString;
+          return resourceString;
         }
       }
       catch

@@ -10,18 +10,18 @@ namespace Bralavia.Core.DataAccess.WGDB
         :
         WGDBContext
     {
-        private static string dbBUserName;
+        private static string dbUserName;
 
         public static string WGDBUserName
         {
             get 
             {
-                if (String.IsNullOrEmpty(dbBUserName))
+                if (String.IsNullOrEmpty(dbUserName))
                 {
-                    dbBUserName = ((NameValueCollection)ConfigurationManager.GetSection("SiteConfig"))["DBUserName"];
+                    dbUserName = ((NameValueCollection)ConfigurationManager.GetSection("SiteConfig"))["DBUserName"];
                 }
                 
-                return dbBUserName; 
+                return dbUserName; 
                 
             }
         }

@@ -65,24 +65,24 @@ namespace Bralavia.Core.DataAccess.WGDB
 
       return key;
     }
-    private static byte[] Vi(int clientId)
+    private static byte[] Iv(int clientId)
     {
       int i;
-      String keyStr = clientId.ToString("00000000");
-      byte[] key = System.Text.Encoding.UTF8.GetBytes(keyStr);
-      for (i = 0; i < key.Length; i++)
-        key[i] = (byte)(key[i] + i);
+      String ivStr = clientId.ToString("00000000");
+      byte[] iv = System.Text.Encoding.UTF8.GetBytes(ivStr);
+      for (i = 0; i < iv.Length; i++)
+        iv[i] = (byte)(iv[i] + i);
 
-      return key;
+      return iv;
     }
     private static String DecryptUserPassword(int clientId, byte[] cryptedPassword)
     {
       byte[] key = Key(clientId);
-      byte[] vi = Vi(clientId);
+      byte[] iv = Iv(clientId);
       TripleDES triple_des = new TripleDESCryptoServiceProvider();
 
       MemoryStream memory_decrypt_stream = new MemoryStream(cryptedPassword, 0, cryptedPassword.Length, false);
-      CryptoStream crypt_decrypt_stream = new CryptoStream(memory_decrypt_stream, triple_des.CreateDecryptor(key, vi), CryptoStreamMode.Read);
+      CryptoStream crypt_decrypt_stream = new CryptoStream(memory_decrypt_stream, triple_des.CreateDecryptor(key, iv), CryptoStreamMode.Read);
 
       byte[] decrypted_password = new byte[40];
 
