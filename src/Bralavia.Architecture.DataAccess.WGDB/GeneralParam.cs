@@ -45,15 +45,15 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
         type = typeof(T);
 
-        if (type == typeof(Boolean) || type == typeof(bool)) { return (T)(object)GetBoolean(groupKey, subjectKey, (bool)(object)defaultValue); }
-        if (type == typeof(String) || type == typeof(string)) { return (T)(object)GetString(groupKey, subjectKey, (string)(object)defaultValue); }
-        if (type == typeof(int) || type == typeof(Int32)) { return (T)(object)GetInt32(groupKey, subjectKey, (int)(object)defaultValue); }
-        if (type == typeof(long) || type == typeof(Int64)) { return (T)(object)GetInt64(groupKey, subjectKey, (long)(object)defaultValue); }
-        if (type == typeof(decimal) || type == typeof(Decimal)) { return (T)(object)GetDecimal(groupKey, subjectKey, (decimal)(object)defaultValue); }
-        if (type == typeof(Currency) || type == typeof(Currency)) { return (T)(object)GetCurrency(groupKey, subjectKey, (Currency)(object)defaultValue); }
+        if (type == typeof(bool)) { return (T)(object)GetBoolean(groupKey, subjectKey, (bool)(object)defaultValue); }
+        if (type == typeof(string)) { return (T)(object)GetString(groupKey, subjectKey, (string)(object)defaultValue); }
+        if (type == typeof(int)) { return (T)(object)GetInt32(groupKey, subjectKey, (int)(object)defaultValue); }
+        if (type == typeof(long)) { return (T)(object)GetInt64(groupKey, subjectKey, (long)(object)defaultValue); }
+        if (type == typeof(decimal)) { return (T)(object)GetDecimal(groupKey, subjectKey, (decimal)(object)defaultValue); }
+        if (type == typeof(Currency)) { return (T)(object)GetCurrency(groupKey, subjectKey, (Currency)(object)defaultValue); }
 
       }
-      catch { ;}
+      catch { }
 
       return defaultValue;
     } // Get

@@ -52,7 +52,7 @@ namespace Bralavia.Architecture.DataAccess.WGDB
       elapsed = lastTick;
       if (lastTick < firstTick)
       {
-        elapsed += 0x00000000FFFFFFFF;
+        elapsed += uint.MaxValue;
         elapsed++;
       }
       elapsed = elapsed - firstTick;
@@ -153,15 +153,12 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
     public static string DataSetToXml(DataSet dataSet, XmlWriteMode writeMode)
     {
-      string xml = string.Empty;
-
       using (StringWriter writer = new StringWriter())
       {
         dataSet.WriteXml(writer, writeMode);
-        xml = writer.ToString();
-      }
 
-      return xml;
+        return writer.ToString();
+      }
     } // DataSetToXml
 
     //------------------------------------------------------------------------------
@@ -440,7 +437,7 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
       _process.Start();
 
-      return (_process.StandardOutput.ReadToEnd());
+      return _process.StandardOutput.ReadToEnd();
     } // RunShellCommand
 
     //------------------------------------------------------------------------------

@@ -313,11 +313,9 @@ namespace Bralavia.Architecture.DataAccess.WGDB
 
     public static MemoryStream MemoryStream(string name)
     {
-      MemoryStream Stream;
-      byte[] StreamBuffer;
+      MemoryStream stream;
 
-      Stream = null;
-      StreamBuffer = null;
+      stream = null;
 
       byte[] image = (byte[])_mResourceManager.GetObject(name, _mCultureInfo) ??
                      (byte[])_mResourceManager.GetObject(name, _mShortCultureInfo);
@@ -327,14 +325,12 @@ namespace Bralavia.Architecture.DataAccess.WGDB
         image = (byte[])_mResourceManager.GetObject(name);
       }
 
-      StreamBuffer = image;
-
-      if (StreamBuffer != null)
+      if (image != null)
       {
-        Stream = new MemoryStream(StreamBuffer);
+        stream = new MemoryStream(image);
       }
 
-      return Stream;
+      return stream;
     }
 
     public static CompareInfo GetCompareInfo()

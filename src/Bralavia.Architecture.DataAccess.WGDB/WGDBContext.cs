@@ -96,7 +96,7 @@ namespace Bralavia.Architecture.DataAccess.WGDB
             NameValueCollection settings = new NameValueCollection();
             string directoryPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string assemblyName = Assembly.GetEntryAssembly().GetName().Name;
-            string configurationPath = Path.Combine(@directoryPath, assemblyName + ".Configuration");
+            string configurationPath = Path.Combine(directoryPath, assemblyName + ".Configuration");
             
             Trace.WriteLine(String.Format("Configuration file path: {0}", configurationPath));
             

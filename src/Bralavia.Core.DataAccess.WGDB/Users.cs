@@ -199,7 +199,7 @@ namespace Bralavia.Core.DataAccess.WGDB
       return false;
     }
 
-    #endregion public methods
+    #endregion private methods
 
     public static void SetLastAction(Int32 userId, String action, String form)
     {

@@ -90,7 +90,7 @@ namespace Bralavia.Core.DataAccess.WGDB
       crypt_decrypt_stream.Close();
       memory_decrypt_stream.Close();
 
-      return System.Text.Encoding.UTF8.GetString(decrypted_password, 1, (int)decrypted_password[0]);
+      return System.Text.Encoding.UTF8.GetString(decrypted_password, 1, decrypted_password[0]);
     }
 
     private static string BuildConnectionString(String userBaseName)
@@ -130,7 +130,6 @@ namespace Bralavia.Core.DataAccess.WGDB
       _sql_conn_str.AsynchronousProcessing = true;
       _sql_conn_str.MaxPoolSize = 500;
       _sql_conn_str.MinPoolSize = 10;
-      _sql_conn_str.ConnectTimeout = 30;
 
       return _sql_conn_str.ConnectionString;
     }
@@ -184,7 +183,7 @@ namespace Bralavia.Core.DataAccess.WGDB
             //Ignored
           }
 
-          if ((sqlConnection.State == ConnectionState.Open))
+          if (sqlConnection.State == ConnectionState.Open)
           {
             return sqlConnection;
           }
@@ -282,7 +281,6 @@ namespace Bralavia.Core.DataAccess.WGDB
 
             UpdateApplicationVersionRecord(sqlConnection);
 
-            // Original delay of 1000, then 3000
             sleep = 3000;
 
             if (_appName == "BralaviaASGUI")
@@ -310,7 +308,7 @@ namespace Bralavia.Core.DataAccess.WGDB
       int sleep = 0;
       int lastSyncTime;
 
-      lastSyncTime = (Environment.TickCount - 900000); // Sync DateTime every 15 minutes
+      lastSyncTime = Environment.TickCount - 900000; // Sync DateTime every 15 minutes
 
       Log.Message("DATABASE ==> INITIAL STATUS: CONNECTING ...");
 
@@ -342,7 +340,7 @@ namespace Bralavia.Core.DataAccess.WGDB
 
                 if (Misc.GetElapsedTicks(lastSyncTime) >= 900000) // Sync DateTime every 15 minutes
                 {
-                  lastSyncTime = System.Environment.TickCount;
+                  lastSyncTime = Environment.TickCount;
                   try
                   {
                     if (_appName == "CASHIER")
